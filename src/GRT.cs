@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Management;
+using System.ServiceProcess;
+using System.Timers;
+
+namespace GRT
+{
+    public class GRT : ServiceBase
+    {
+
+        #region Documentation
+        /*This .NET service gathers different information from the host system by querying the Windows Management Instrumentation (WMI) via ManagementObjectSearcher()
+         *and sends the results to Graphite.
+         */
+
+        #endregion
+
+        GraphiteConnector gc;   //Initializing the needed connectors
+        WMIConnector wc;
+
+        static System.Timers.Timer t1;  //Initializing the timer
+
+        private System.ComponentModel.IContainer components;
+
+        public GRT()
+        {
+            InitializeComponent();
+
+            // If the section is missing, connConfig is null and the lookup throws; the error is
+            // logged and gc stays null.
+            var connConfig = ConfigurationManager.GetSection("TargetServer") as NameValueCollection;   //Supply the needed infos to the connectors
+            try
+            {
+                // Convert.ToInt16 caps the port at 32767; a larger value throws and is logged
+                // here.
+                this.gc = new GraphiteConnector(connConfig["targetGraphiteHost"], Convert.ToInt16(connConfig["targetGraphitePort"]));
+            }
+            catch(Exception e)
+            {
+                eventlogwriter.wrevt(e.StackTrace + Environment.NewLine + e.InnerException, 231, 3);
+            }
+
+            this.wc = new WMIConnector();
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            try
+            {
+                var tmr = ConfigurationManager.GetSection("TargetServer") as NameValueCollection;
+
+                // Int16 caps the interval at 32767 seconds; a value of 0 makes the Timer
+                // constructor throw, which lands in the catch below.
+                t1 = new Timer(Convert.ToInt16(tmr["intervalSeconds"]) * 1000);   //Method to gather infos,
+                t1.Elapsed += new ElapsedEventHandler(this.reportToGraphite);     //trigger the timer -> sends the given Information to Graphite
+                t1.AutoReset = true;
+                t1.Start();
+                // t1 is also held in a static field, so the timer stays referenced while the
+                // service runs.
+                GC.KeepAlive(t1);
+            }
+            catch(Exception e)
+            {
+                eventlogwriter.wrevt("On/Reporter: " + e.Message, 231, 3);
+            }
+        }
+
+        protected override void OnStop()    //Graceful Service shutdown
+        {
+            eventlogwriter.wrevt("Service stopped successfully", 230, 1);
+            // t1 is null if OnStart never created it.
+            if (t1 != null)
+            {
+                t1.Dispose();
+            }
+        }
+
+/*Method which reads out the queries in the PerfCounter section with help of the .NET ConfigurationManager and then runs each
+ *query given there. This method will run every time the timer elapses.
+ *For now the service doesn't recognize changes made while it is running.
+ */
+public void reportToGraphite(Object source, ElapsedEventArgs e) 
+{
+     // The section is read again on each tick; each key is a metric path and its value a WQL
+     // query.
+     var perfCounter = ConfigurationManager.GetSection("PerfCounter") as NameValueCollection;
+            foreach (string key in perfCounter)
+            {
+                try
+                {
+                    List<string> msg = this.wc.MakeQuery(perfCounter[key]);
+
+                    // A single result keeps the plain key; several results get the index appended,
+                    // for example "cpu0", "cpu1".
+                    if (msg.Count == 1)
+                    {
+                        this.gc.AddToReport(key, msg[0]);
+                    }
+                    else
+                    {
+                        for (int i = 0; i < msg.Count; i++)
+                        {
+                            this.gc.AddToReport(key + i, msg[i]);
+                        }
+                    }
+
+                }
+                catch (Exception ex)
+                {
+                    // A failing query is logged and skipped so the remaining keys are still
+                    // reported.
+                    eventlogwriter.wrevt("Queryextender: " + ex.StackTrace + Environment.NewLine + ex.InnerException, 231, 3);
+                }
+
+            }
+
+            // Runs outside the per-key catch, so a send failure escapes this handler and every
+            // buffered line stays queued.
+            this.gc.SendReport();
+}
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            this.ServiceName = "GRT - Graphite Reporting Service";
+        }
+
+    }
+}
