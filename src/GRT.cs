@@ -34,9 +34,9 @@ namespace GRT
             var connConfig = ConfigurationManager.GetSection("TargetServer") as NameValueCollection;   //Supply the needed infos to the connectors
             try
             {
-                // Convert.ToInt16 caps the port at 32767; a larger value throws and is logged
-                // here.
-                this.gc = new GraphiteConnector(connConfig["targetGraphiteHost"], Convert.ToInt16(connConfig["targetGraphitePort"]));
+                // Convert.ToUInt16 takes any TCP port, 0 to 65535; a larger value throws and is
+                // logged here.
+                this.gc = new GraphiteConnector(connConfig["targetGraphiteHost"], Convert.ToUInt16(connConfig["targetGraphitePort"]));
             }
             catch(Exception e)
             {
