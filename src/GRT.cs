@@ -30,7 +30,7 @@ namespace GRT
             InitializeComponent();
 
             // If the section is missing, connConfig is null and the lookup throws; the error is
-            // logged and gc stays null.
+            // logged and rethrown, so the service does not run without a connector.
             var connConfig = ConfigurationManager.GetSection("TargetServer") as NameValueCollection;   //Supply the needed infos to the connectors
             try
             {
@@ -41,6 +41,7 @@ namespace GRT
             catch(Exception e)
             {
                 eventlogwriter.wrevt(e.StackTrace + Environment.NewLine + e.InnerException, 231, 3);
+                throw;
             }
 
             this.wc = new WMIConnector();
@@ -53,7 +54,7 @@ namespace GRT
                 var tmr = ConfigurationManager.GetSection("TargetServer") as NameValueCollection;
 
                 // Int16 caps the interval at 32767 seconds; a value of 0 makes the Timer
-                // constructor throw, which lands in the catch below.
+                // constructor throw, which lands in the catch below and fails the start.
                 t1 = new Timer(Convert.ToInt16(tmr["intervalSeconds"]) * 1000);   //Method to gather infos,
                 t1.Elapsed += new ElapsedEventHandler(this.reportToGraphite);     //trigger the timer -> sends the given Information to Graphite
                 t1.AutoReset = true;
@@ -65,6 +66,7 @@ namespace GRT
             catch(Exception e)
             {
                 eventlogwriter.wrevt("On/Reporter: " + e.Message, 231, 3);
+                throw;
             }
         }
 
@@ -87,6 +89,13 @@ public void reportToGraphite(Object source, ElapsedEventArgs e)
      // The section is read again on each tick; each key is a metric path and its value a WQL
      // query.
      var perfCounter = ConfigurationManager.GetSection("PerfCounter") as NameValueCollection;
+            // Without the section there is nothing to query; the timer would swallow the exception,
+            // so it is logged here.
+            if (perfCounter == null)
+            {
+                eventlogwriter.wrevt("Queryextender: the PerfCounter section is missing", 231, 3);
+                return;
+            }
             foreach (string key in perfCounter)
             {
                 try

@@ -10,6 +10,8 @@ namespace GRT
         private string server;
         private int port;
         private List<string> toSend = new List<string>();
+        // Timer ticks can overlap, so toSend is only used under this lock.
+        private readonly object sendLock = new object();
 
         public GraphiteConnector(string server, int port)
         {
@@ -23,29 +25,41 @@ namespace GRT
         public void AddToReport(string pathToMetric, dynamic value)
         {
             string message = createGraphiteRequest(pathToMetric, value);
-            this.toSend.Add(message);
+            lock (sendLock)
+            {
+                this.toSend.Add(message);
+            }
         }
 
         public void SendReport()
         {
             // A fresh TCP connection is opened per report; if connecting or writing throws, the
             // buffer is kept and resent next time.
-            sendStringRequest(toSend);
-            toSend = new List<string>();
+            lock (sendLock)
+            {
+                sendStringRequest(toSend);
+                toSend = new List<string>();
+            }
         }
 
         private void sendStringRequest(List<string> messages)
         {
             TcpClient connection = new TcpClient();
-            connection.Connect(this.server, this.port);
-
-            foreach (string message in messages)
+            try
             {
-                var data = new System.Text.ASCIIEncoding().GetBytes(message);
-                connection.GetStream().Write(data, 0, data.Length);
-            }
+                connection.Connect(this.server, this.port);
 
-            connection.Close();
+                foreach (string message in messages)
+                {
+                    var data = new System.Text.ASCIIEncoding().GetBytes(message);
+                    connection.GetStream().Write(data, 0, data.Length);
+                }
+            }
+            finally
+            {
+                // Closed also when connecting or writing throws, so no socket is left open.
+                connection.Close();
+            }
         }
 
         /// <summary>

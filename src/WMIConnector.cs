@@ -15,20 +15,26 @@ namespace GRT
             scope.Connect();
 
             var wqlObjectQuery = new WqlObjectQuery(wqlQuery);
-            var queryTmp = new ManagementObjectSearcher(scope, wqlObjectQuery);
-
             List<string> retList = new List<string>();
 
-            foreach (var o in queryTmp.Get())
+            // The searcher, its results and each returned object hold WMI (COM) resources, so all
+            // of them are disposed.
+            using (var queryTmp = new ManagementObjectSearcher(scope, wqlObjectQuery))
+            using (var results = queryTmp.Get())
             {
-                var tmp = (ManagementObject)o;
-                // Every non-null property of every returned object is added in order, so a query
-                // selecting several properties yields several values per object.
-                foreach (var prop in tmp.Properties)
+                foreach (var o in results)
                 {
-                    if (prop.Value != null)
+                    using (var tmp = (ManagementObject)o)
                     {
-                        retList.Add(prop.Value.ToString());
+                        // Every non-null property of every returned object is added in order, so a query
+                        // selecting several properties yields several values per object.
+                        foreach (var prop in tmp.Properties)
+                        {
+                            if (prop.Value != null)
+                            {
+                                retList.Add(prop.Value.ToString());
+                            }
+                        }
                     }
                 }
             }

@@ -47,7 +47,8 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    // The stand-in holds no WMI resources, so its Dispose methods have nothing to release.
+    public class ManagementObjectSearcher : IDisposable
     {
         static readonly StringComparer names = StringComparer.OrdinalIgnoreCase;
         static readonly Regex wql = new Regex(
@@ -63,7 +64,7 @@ namespace System.Management
             this.query = query;
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             Match m = wql.Match(query.QueryString);
             if (!m.Success)
@@ -93,7 +94,7 @@ namespace System.Management
                 }
             }
 
-            var result = new List<ManagementObject>();
+            var result = new ManagementObjectCollection();
             foreach (var pairs in instances)
             {
                 if (where.Success && ValueOf(pairs, where.Value) != m.Groups["value"].Value)
@@ -108,6 +109,10 @@ namespace System.Management
             return result;
         }
 
+        public void Dispose()
+        {
+        }
+
         private static string ValueOf(List<string[]> pairs, string property)
         {
             var pair = pairs.FirstOrDefault(p => names.Equals(p[0], property));
@@ -115,9 +120,20 @@ namespace System.Management
         }
     }
 
-    public class ManagementObject
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObject : IDisposable
     {
         public List<PropertyData> Properties;
+
+        public void Dispose()
+        {
+        }
     }
 
     public class PropertyData
