@@ -21,7 +21,7 @@ namespace GRT
         GraphiteConnector gc;   //Initializing the needed connectors
         WMIConnector wc;
 
-        static System.Timers.Timer t1;  //Initializing the timer
+        static System.Timers.Timer reportTimer;  //Initializing the timer
 
         private System.ComponentModel.IContainer components;
 
@@ -51,17 +51,17 @@ namespace GRT
         {
             try
             {
-                var tmr = ConfigurationManager.GetSection("TargetServer") as NameValueCollection;
+                var connConfig = ConfigurationManager.GetSection("TargetServer") as NameValueCollection;
 
                 // Int16 caps the interval at 32767 seconds; a value of 0 makes the Timer
                 // constructor throw, which lands in the catch below and fails the start.
-                t1 = new Timer(Convert.ToInt16(tmr["intervalSeconds"]) * 1000);   //Method to gather infos,
-                t1.Elapsed += new ElapsedEventHandler(this.reportToGraphite);     //trigger the timer -> sends the given Information to Graphite
-                t1.AutoReset = true;
-                t1.Start();
-                // t1 is also held in a static field, so the timer stays referenced while the
+                reportTimer = new Timer(Convert.ToInt16(connConfig["intervalSeconds"]) * 1000);   //Method to gather infos,
+                reportTimer.Elapsed += new ElapsedEventHandler(this.reportToGraphite);     //trigger the timer -> sends the given Information to Graphite
+                reportTimer.AutoReset = true;
+                reportTimer.Start();
+                // reportTimer is also held in a static field, so the timer stays referenced while the
                 // service runs.
-                GC.KeepAlive(t1);
+                GC.KeepAlive(reportTimer);
             }
             catch(Exception e)
             {
@@ -73,10 +73,10 @@ namespace GRT
         protected override void OnStop()    //Graceful Service shutdown
         {
             eventlogwriter.wrevt("Service stopped successfully", 230, 1);
-            // t1 is null if OnStart never created it.
-            if (t1 != null)
+            // reportTimer is null if OnStart never created it.
+            if (reportTimer != null)
             {
-                t1.Dispose();
+                reportTimer.Dispose();
             }
         }
 
