@@ -19,16 +19,16 @@ namespace GRT
 
             // The searcher, its results and each returned object hold WMI (COM) resources, so all
             // of them are disposed.
-            using (var queryTmp = new ManagementObjectSearcher(scope, wqlObjectQuery))
-            using (var results = queryTmp.Get())
+            using (var searcher = new ManagementObjectSearcher(scope, wqlObjectQuery))
+            using (var results = searcher.Get())
             {
                 foreach (var o in results)
                 {
-                    using (var tmp = (ManagementObject)o)
+                    using (var managementObject = (ManagementObject)o)
                     {
                         // Every non-null property of every returned object is added in order, so a query
                         // selecting several properties yields several values per object.
-                        foreach (var prop in tmp.Properties)
+                        foreach (var prop in managementObject.Properties)
                         {
                             if (prop.Value != null)
                             {
