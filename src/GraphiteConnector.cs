@@ -68,7 +68,7 @@ namespace GRT
         /// </summary>
         private string createGraphiteRequest(string path, dynamic value)
         {
-            return string.Format("{0:} {1:} {2:d}\n", path, value, this.getUnixTime());
+            return string.Format("{0} {1} {2:d}\n", path, value, this.getUnixTime());
         }
 
         private int getUnixTime()
